@@ -69,7 +69,7 @@ namespace KRT2Manager
       DGridStations.ScrollIntoView(entry);
       DGridStations.SelectedItem = entry;
       // Column 1 is MHz; column 0 (Ch) is read-only and could not be edited.
-      DGridStations.CurrentCell = new DataGridCellInfo(entry, DGridStations.Columns[1]); // select in the FreqMHz. By this the current contend can be edited by paste
+      DGridStations.CurrentCell = new DataGridCellInfo(entry, DGridStations.Columns[1]); // select in the Frequency. By this the current contend can be edited by paste
       // IsEditing becomes true here, which suspends drag handling until the edit ends.
       DGridStations.BeginEdit(e);
     }
