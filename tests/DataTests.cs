@@ -34,6 +34,15 @@ namespace KRT2Manager.Tests {
         }
 
         [Fact]
+        public void BadFileLineIsNamed() {
+            var list = new StationEntries();
+            var e = Assert.Throws<StationEntriesParseException>(
+                () => list.LoadFromStream(new StringReader("Tower;118.700\nInfo;12x\n")));
+            Assert.Equal(2, e.Line);
+            Assert.StartsWith("Line: 2 ", e.Message);
+        }
+
+        [Fact]
         public void SettingsListRoundTrips() {
             var list = new StationEntries();
             list.Add(new StationEntry("Tower", 118.7));

@@ -236,10 +236,18 @@ namespace KRT2Manager.Data {
         public void LoadFromStream(TextReader reader) {
             Clear();
             string strItem;
-            // Every line must parse, so a blank line raises StationEntryParseException.
+            int line = 0;
+            // Every line must parse: a bad or blank line raises StationEntriesParseException with
+            // its 1-based line number, leaving the lines before it loaded.
             while((strItem = reader.ReadLine()) != null) {
-                var entry = new StationEntry(strItem);
-                Add(entry);
+                line++;
+                try {
+                    var entry = new StationEntry(strItem);
+                    Add(entry);
+                }
+                catch(StationEntryParseException e) {
+                    throw new StationEntriesParseException(e.Message, line);
+                }
             }
             }
 
@@ -309,9 +317,7 @@ namespace KRT2Manager.Data {
         }
 
         public override string Message {
-            // "N" formatting gives the line number two decimals with a group separator, for
-            // example "1,234.00".
-            get { return String.Format("Line: {0,-4:N} - {1}", Line, base.Message); }
+            get { return String.Format("Line: {0,-4} - {1}", Line, base.Message); }
         }
     }
     #endregion

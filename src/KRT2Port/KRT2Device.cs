@@ -159,9 +159,8 @@ namespace KRT2Manager.KRT2Port {
             try
             {
                 Port.DiscardInBuffer();
-                // Unlike Connect, this does not wait before reading, so the read depends on
-                // ReadTimeout for the reply to arrive.
                 Port.Write("\u0002P");
+                CommandDelay();
                 var buffer = new byte[28];
                 Port.Read(buffer, 0, 28);
                 var v8 = new UTF8Encoding();
@@ -240,7 +239,7 @@ namespace KRT2Manager.KRT2Port {
         }
         
         /// <summary>
-        /// Uploads the list as 99 frames of 12 bytes: STX, MHz, fraction, 8-byte name, checksum.
+        /// Uploads the list as 100 frames of 12 bytes: STX, MHz, fraction, 8-byte name, checksum.
         /// Slots beyond the list are filled as empty. Each frame must be answered by ACK, and EOF
         /// (0x04) ends the upload.
         /// </summary>
@@ -258,7 +257,7 @@ namespace KRT2Manager.KRT2Port {
                 Port.Write("\u0002M");
                 CommandDelay();
                 var encoder = new UTF8Encoding();
-                for(int i = 0; i < 99; i++) {
+                for(int i = 0; i < 100; i++) {
                     krt2Status.Progress = i;
                     var buffer = new byte[12];
                     buffer[0] = 0x02; // STX
