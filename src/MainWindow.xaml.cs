@@ -256,8 +256,8 @@ namespace KRT2Manager
         // A click without a drag: clearing the flag stops later moves from starting a drag without
         // a new mouse down.
         IsDraggingPrepared = false;
-        // Ctrl held at release deselects only the pressed row; otherwise the whole selection is
-        // cleared.
+        // Ctrl held at release deselects only the pressed row; otherwise the pressed row becomes
+        // the single selected row.
         if (!IsEditing && UnselectRow != null)
         {
           // if we want to reselect one row, clear everything before
@@ -269,6 +269,7 @@ namespace KRT2Manager
           else
           { 
             DGridStations.SelectedItems.Clear();
+            UnselectRow.IsSelected = true;
           }
           UnselectRow = null;
         }
@@ -417,9 +418,10 @@ namespace KRT2Manager
       {
         // Both filter choices write the same format through SaveToStream; the choice only sets the
         // extension.
-        TextWriter writer = new StreamWriter(dlg.FileName);
-        list.SaveToStream(writer);
-        writer.Close();
+        using (TextWriter writer = new StreamWriter(dlg.FileName))
+        {
+          list.SaveToStream(writer);
+        }
       }
     }
 
@@ -433,11 +435,12 @@ namespace KRT2Manager
       // Show open file dialog box
       if (dlg.ShowDialog() == true)
       {
-        TextReader reader = new StreamReader(dlg.FileName);
         var list = new StationEntries();
 
-        list.LoadFromStream(reader);
-        reader.Close();
+        using (TextReader reader = new StreamReader(dlg.FileName))
+        {
+          list.LoadFromStream(reader);
+        }
 
         return list;
       }

@@ -124,8 +124,10 @@ namespace KRT2Manager {
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
             // Closing is blocked while a transfer is running, so the port is never torn down
-            // mid-transfer.
+            // mid-transfer. Otherwise the port is released, whichever way the window is closed.
             e.Cancel = Busy;
+            if(!Busy)
+                device.Disconnect();
         }
 
     }

@@ -116,6 +116,7 @@ namespace KRT2Manager.KRT2Port {
                 CommandDelay();
             }
             if(!found) {
+                Port.Close();
                 krt2Status.StatusColor = "red";
                 krt2Status.Status = "No KRT2 found";
                 return;
@@ -143,6 +144,7 @@ namespace KRT2Manager.KRT2Port {
                 krt2Status.StatusColor = "green";
                 connected = true;
             } catch(Exception) {
+                Port.Close();
                 krt2Status.Status = "No KRT2 found";
                 krt2Status.StatusColor = "red";
             }
