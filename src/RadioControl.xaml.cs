@@ -110,10 +110,9 @@ namespace KRT2Manager {
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) {
-            if(!Busy) {
-                device.Disconnect();
+            // Window_Closing disconnects.
+            if(!Busy)
                 Close();
-            }
         }
 
         private void BtnStop_Click(object sender, RoutedEventArgs e) {
