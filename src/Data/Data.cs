@@ -424,8 +424,8 @@ namespace KRT2Manager.Data {
                 else if(AvailablePorts.Count == 1)
                     SelectedPort = 0;
             }
-            catch(Exception e2) {
-                MessageBox.Show("Exception: " + e2.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+            catch(Exception e) {
+                MessageBox.Show("Exception: " + e.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
     }

@@ -132,13 +132,13 @@ namespace KRT2Manager.KRT2Port {
                 // A single Read may return fewer than 28 bytes. Any bytes missing leave zeros in
                 // the fields decoded below.
                 Port.Read(buffer, 0, 28);
-                var v8 = new UTF8Encoding();
+                var encoder = new UTF8Encoding();
                 // Layout: type 0-4, year 5-9, hardware 10-14, serial 15-24. Bytes 25-27 are read
                 // and ignored.
-                krt2Status.DeviceType = v8.GetString(buffer, 0, 5);
-                krt2Status.Year = v8.GetString(buffer, 5, 5);
-                krt2Status.Hardware = v8.GetString(buffer, 10, 5);
-                krt2Status.SerialNr = v8.GetString(buffer, 15, 10);
+                krt2Status.DeviceType = encoder.GetString(buffer, 0, 5);
+                krt2Status.Year = encoder.GetString(buffer, 5, 5);
+                krt2Status.Hardware = encoder.GetString(buffer, 10, 5);
+                krt2Status.SerialNr = encoder.GetString(buffer, 15, 10);
                 krt2Status.Status = "Connected!";
                 krt2Status.Progress = 100;
                 krt2Status.StatusColor = "green";
@@ -165,11 +165,11 @@ namespace KRT2Manager.KRT2Port {
                 CommandDelay();
                 var buffer = new byte[28];
                 Port.Read(buffer, 0, 28);
-                var v8 = new UTF8Encoding();
-                krt2Status.DeviceType = v8.GetString(buffer, 0, 5);
-                krt2Status.Year = v8.GetString(buffer, 5, 5);
-                krt2Status.Hardware = v8.GetString(buffer, 10, 5);
-                krt2Status.SerialNr = v8.GetString(buffer, 15, 10);
+                var encoder = new UTF8Encoding();
+                krt2Status.DeviceType = encoder.GetString(buffer, 0, 5);
+                krt2Status.Year = encoder.GetString(buffer, 5, 5);
+                krt2Status.Hardware = encoder.GetString(buffer, 10, 5);
+                krt2Status.SerialNr = encoder.GetString(buffer, 15, 10);
             }
             catch(Exception)
             {
@@ -289,8 +289,8 @@ namespace KRT2Manager.KRT2Port {
                     for(int j = 0; j < 12; j++)
                         Port.Write(buffer, j, 1);
 
-                    int dummy = Port.ReadByte();
-                    if(dummy != 6) {  // ACK
+                    int reply = Port.ReadByte();
+                    if(reply != 6) {  // ACK
                         krt2Status.StatusColor = "red";
                         krt2Status.Status = "Error writing station entries";
                         return;
