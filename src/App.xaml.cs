@@ -10,8 +10,7 @@ namespace KRT2Manager
   {
     private void Application_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
-      var ex = e.Exception;
-      MessageBox.Show(MainWindow, ex.Message, "KRT2 Manager", MessageBoxButton.OK, MessageBoxImage.Error);
+      MessageBox.Show(MainWindow, e.Exception.Message, "KRT2 Manager", MessageBoxButton.OK, MessageBoxImage.Error);
       // Marking the exception handled keeps the application running after the message box closes.
       e.Handled = true;
     }

@@ -102,9 +102,7 @@ namespace KRT2Manager.Data {
         /// </summary>
         public override string ToString() {
             string station = Station.Replace("\\", "\\\\").Replace("\"", "\\\"");
-            string result = String.Format(new CultureInfo("en-US"), "{0};{1,-7:N3}", station, Frequency);
-
-            return result;
+            return String.Format(new CultureInfo("en-US"), "{0};{1,-7:N3}", station, Frequency);
         }
 
         public string Name {
@@ -215,8 +213,7 @@ namespace KRT2Manager.Data {
                 return;
 
             foreach(string strItem in source) {
-                var entry = new StationEntry(strItem);
-                Add(entry);
+                Add(new StationEntry(strItem));
             }
         }
 
@@ -227,8 +224,7 @@ namespace KRT2Manager.Data {
             var result = new StringCollection();
             result.Clear();
             foreach(StationEntry entry in this) {
-                string strItem = entry.ToString();
-                result.Add(strItem);
+                result.Add(entry.ToString());
             }
             return result;
         }
@@ -242,8 +238,7 @@ namespace KRT2Manager.Data {
             while((strItem = reader.ReadLine()) != null) {
                 line++;
                 try {
-                    var entry = new StationEntry(strItem);
-                    Add(entry);
+                    Add(new StationEntry(strItem));
                 }
                 catch(StationEntryParseException e) {
                     throw new StationEntriesParseException(e.Message, line);
@@ -282,7 +277,7 @@ namespace KRT2Manager.Data {
         public StationDnDEntries(DataGrid grid, StationEntries stationList) {
             foreach(StationEntry entry in stationList) {
                 if(grid.SelectedItems.Contains(entry))
-                    Add(entry as StationEntry);
+                    Add(entry);
                 }
         }
 
