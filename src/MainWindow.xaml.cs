@@ -31,7 +31,7 @@ namespace KRT2Manager
     private StationEntries stationList;
     public StationEntries StationList { get { return stationList; } }
 
-    private Logger logger = new Logger(typeof(KRT2Manager.MainWindow));
+    private Logger logger = new Logger(typeof(MainWindow));
 
     /// <summary>
     /// Set on mouse down when an already selected row of a multi-selection is pressed. The

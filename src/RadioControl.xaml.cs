@@ -10,9 +10,9 @@ namespace KRT2Manager {
     /// Interaction logic for RadioControl.xaml
     /// </summary>
     public partial class RadioControl : Window {
-        private KRT2Manager.KRT2Port.KRT2Device device;
+        private KRT2Device device;
 
-        public KRT2Manager.KRT2Port.KRT2Device Device {
+        public KRT2Device Device {
             get { return device; }
         }
 
