@@ -125,7 +125,7 @@ namespace KRT2Manager {
             // Closing is blocked while a transfer is running, so the port is never torn down
             // mid-transfer. Otherwise the port is released, whichever way the window is closed.
             e.Cancel = Busy;
-            if(!Busy)
+            if(!e.Cancel)
                 device.Disconnect();
         }
 
